@@ -617,7 +617,7 @@ namespace ELSjugend
             if (fehlt.Count > 0)
             {
                 Meldung.Show(this, "Für den Alarm fehlt noch:\n\n• " + string.Join("\n• ", fehlt),
-                    $"Vorgang {_einsatz.Nr}", icon: MessageBoxImage.Warning);
+                    $"Vorgang {_einsatz.Nr}", bild: MessageBoxImage.Warning);
                 return;
             }
             // Unlike `Speichern`, `Alarmiere` receives `_einsatz` itself and not a `Kopie()`. The

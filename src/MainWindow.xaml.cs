@@ -435,10 +435,10 @@ public partial class MainWindow : Window
             case "rd":
                 // Unlike "einsatz", fw/rd shows every station of that kind, even one with no
                 // vehicles, as a column.
-                var art = _tableauFilter == "fw" ? WachenArt.Fw : WachenArt.Rd;
+                var art = _tableauFilter == "fw" ? WachenArt.Feuerwache : WachenArt.Rettungswache;
                 foreach (var wache in _state.Wachen.Where(w => w.Art == art))
                     spalten.Add(new TableauSpalte { Name = wache.Name, Fahrzeuge = wache.Fahrzeuge });
-                leer = art == WachenArt.Fw ? "Keine Feuerwache angelegt." : "Keine Rettungswache angelegt.";
+                leer = art == WachenArt.Feuerwache ? "Keine Feuerwache angelegt." : "Keine Rettungswache angelegt.";
                 break;
             default:
                 foreach (var wache in _state.Wachen)
@@ -890,7 +890,7 @@ public partial class MainWindow : Window
         string json = JsonSerializer.Serialize(new
         {
             zentrum = new[] { _state.SuchLat, _state.SuchLon },
-            wachen = _state.Wachen.Select(w => new { name = w.Name, art = w.Art == WachenArt.Fw ? "FW" : "RD", lat = w.Lat, lon = w.Lon }),
+            wachen = _state.Wachen.Select(w => new { name = w.Name, art = w.Art == WachenArt.Feuerwache ? "FW" : "RD", lat = w.Lat, lon = w.Lon }),
             einsaetze = _state.AlleEinsaetze.Where(e => e.EinsatzAdresse?.Lat != null).Select(e => new
             {
                 nr = e.Nr,

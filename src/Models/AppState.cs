@@ -334,9 +334,9 @@ public class AppState
         TonRettungsdienst = Leer(Wert("TonRettungsdienst"));
 
         MonitorText = Wert("MonitorText") ?? "";
-        // Only the exact text "1" selects Zusammenfassung; a missing or other value selects
-        // Angehakte.
-        MonitorDarstellung = Wert("MonitorDarstellung") == "1" ? MonitorDarstellung.Zusammenfassung : MonitorDarstellung.Angehakte;
+        // Only the exact text "1" selects Leitstelle; a missing or other value selects
+        // Klassisch.
+        MonitorDarstellung = Wert("MonitorDarstellung") == "1" ? MonitorDarstellung.Leitstelle : MonitorDarstellung.Klassisch;
         // A missing key counts as on, the same as "1".
         MonitorLetzteEinsaetze = Wert("MonitorLetzteEinsaetze") != "0";
     }

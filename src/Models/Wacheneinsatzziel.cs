@@ -7,12 +7,10 @@ namespace ELSjugend.Models;
 // Wen man für ein Einsatzstichwort alarmieren will: ganze Wachen aus der Alarm- und
 // Ausrückeordnung, oder einzelne Fahrzeugkategorien mit Anzahl.
 
-public enum AaoArt { Wache, Kategorie }
-
 public class AaoRegel
 {
     public AaoArt Art { get; set; }
-    public int? WacheId { get; set; }          // bei Art == Kategorie optional
+    public int? WacheId { get; set; }          // bei Art == Fahrzeugtyp optional
     public string Stichwort { get; set; } = "";
     public string Kategorie { get; set; } = "";
     public int Anzahl { get; set; } = 1;
@@ -31,7 +29,7 @@ public class AaoRegel
         var wache = WacheId.HasValue
             ? wachen.FirstOrDefault(w => w.Id == id)?.Name ?? "gelöschte Wache"
             : null;
-        // A Wache rule without a station shows "? (alle Fahrzeuge)". A Kategorie rule with Anzahl
+        // A Wache rule without a station shows "? (alle Fahrzeuge)". A Fahrzeugtyp rule with Anzahl
         // 2, Kategorie "LF" and no station shows "2× LF".
         return Art == AaoArt.Wache
             ? $"{wache ?? "?"} (alle Fahrzeuge)"

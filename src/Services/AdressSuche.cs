@@ -58,7 +58,7 @@ namespace ELSjugend.Services
 
             // Coordinates are formatted with the invariant culture so a German locale writes 52.4
             // rather than 52,4. Eight hits are requested although at most six are kept.
-            var url = "https://photon.komoot.io/api/?q=" + Uri.EscapeDataString(eingabeKurz) +
+            var url = (Funk.Einstellung("AdressServer") ?? "https://photon.komoot.io/api/") + "?q=" + Uri.EscapeDataString(eingabeKurz) +
                       "&lang=de&limit=8&lat=" + lat.ToString(CultureInfo.InvariantCulture) +
                       "&lon=" + lon.ToString(CultureInfo.InvariantCulture);
 

@@ -225,7 +225,7 @@ namespace ELSjugend.Services
                         Bezeichnung = leser.GetString(4),
                         Ansage = leser.GetString(5),
                         Besatzung = leser.GetString(6),
-                        Status = FahrzeugStatus.NichtEinsatzbereit,
+                        Status = 6, // nicht einsatzbereit
                     });
                 }
             }
@@ -452,13 +452,13 @@ namespace ELSjugend.Services
             using var leser = cmd.ExecuteReader();
             while (leser.Read())
             {
-                // A stored Art of 1 maps to StichwortKeyword and every other value to Praefix;
+                // A stored Art of 1 maps to Wache and every other value to Fahrzeugtyp;
                 // Anzahl is raised to at least 1, so a stored 0 or negative count loads as 1; a
                 // NULL WacheId becomes null.
                 liste.Add(new AaoRegel
                 {
                     Stichwort = leser.GetString(0),
-                    Art = leser.GetInt32(1) == 1 ? AaoArt.StichwortKeyword : AaoArt.Praefix,
+                    Art = leser.GetInt32(1) == 1 ? AaoArt.Wache : AaoArt.Fahrzeugtyp,
                     Kategorie = leser.GetString(2),
                     Anzahl = Math.Max(1, leser.GetInt32(3)),
                     WacheId = leser.IsDBNull(4) ? null : leser.GetInt32(4),

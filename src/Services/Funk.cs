@@ -425,7 +425,7 @@ public sealed class Funk
         return (id, geheim);
     }
 
-    private static string? Einstellung(string schluessel)
+    internal static string? Einstellung(string schluessel)
     {
         // A database error is treated like a missing setting. Blank values count as missing too.
         try { return Datenbank.LadeEinstellungen().TryGetValue(schluessel, out var v) && !string.IsNullOrWhiteSpace(v) ? v : null; }

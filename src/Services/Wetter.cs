@@ -32,7 +32,7 @@ public static class Wetter
         {
             // The invariant culture keeps the decimal point. Under a German culture, 52.4 would be
             // written "52,4" and would break the query.
-            var url = "https://api.brightsky.dev/current_weather" +
+            var url = (Funk.Einstellung("WetterServer") ?? "https://api.brightsky.dev/current_weather") +
                       $"?lat={lat.ToString(System.Globalization.CultureInfo.InvariantCulture)}" +
                       $"&lon={lon.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
             // GetProperty throws if "weather" is missing, which also ends in null. The using
