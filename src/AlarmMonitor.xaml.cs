@@ -75,6 +75,7 @@ public partial class AlarmMonitor : Window
         // don't show empty fields.
         AktualisiereUhr();
         FrischeRuheansichtAuf();
+        ZeigeAnsicht(false);
         _uhr.Start();
         _auffrischen.Start();
         _wetter.Start();

@@ -257,7 +257,7 @@ public partial class MainWindow : Window
         // Disarmed before DoDragDrop, which blocks until the drop ends, so later MouseMove events
         // cannot start a second drag; the data is keyed by the Fahrzeug type.
         _ziehFahrzeug = null;
-        DragDrop.DoDragDrop(element, new DataObject(typeof(Fahrzeug), fahrzeug), DragDropEffects.Move);
+        DragDrop.DoDragDrop(element, new DataObject(typeof(Fahrzeug), fahrzeug), DragDropEffects.Copy);
     }
 
     /// <summary>
