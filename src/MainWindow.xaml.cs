@@ -521,8 +521,9 @@ public partial class MainWindow : Window
                 _maske.Close();
             }
             // Closing the mask has already cleared _maske through its Closed handler before the
-            // incident is closed in AppState.
-            _state.Abschliessen(einsatz);
+            // incident is closed in AppState. Saving there replaced the stored incident, so close
+            // the one stored under this number.
+            _state.Abschliessen(_state.EinsatzMitNr(einsatz.Nr) ?? einsatz);
             StatusText.Text = $"{DateTime.Now:HH:mm:ss}  Einsatz {einsatz.Nr} abgeschlossen";
         };
         menue.Items.Add(ab);

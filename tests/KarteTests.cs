@@ -34,7 +34,7 @@ public class KarteTests
           wachen: [{name: "FW 1", art: "FW", lat: 51.76, lon: 14.33}, {name: "RW 1", art: "RD", lat: 51.78, lon: 14.34},
                    {name: "FW 2", art: "FW", lat: null, lon: null}],
           einsaetze: [{nr: 12, stichwort: "B2", ort: "Hauptstr. 1, Stadt", lat: 51.75, lon: 14.32, alarmiert: true,
-                       fahrzeuge: [{name: "HLF 1", status: 3}]},
+                       fahrzeuge: [{name: "HLF 1", status: 10}]},
                       {nr: 13, stichwort: "RD1", ort: "Weg 2, Stadt", lat: 51.74, lon: 14.35, alarmiert: false, fahrzeuge: []},
                       {nr: 14, stichwort: "TH", ort: "ohne Ort", lat: null, lon: null, alarmiert: false, fahrzeuge: []}]};
         function zaehle(w) {
@@ -49,6 +49,8 @@ public class KarteTests
           try {
             h.elsDaten(daten); ergebnis.erst = zaehle(h);
             h.elsDaten(daten); ergebnis.zweit = zaehle(h);
+            ergebnis.tipps = []; h.karte.eachLayer(function (l) {
+              if (l.getTooltip && l.getTooltip()) ergebnis.tipps.push(l.getTooltip().getContent()); });
             var klick = function () { h.document.querySelector('path[fill="#ff8000"]')
               .dispatchEvent(new h.MouseEvent('click', {bubbles: true})); };
             klick();
@@ -106,6 +108,8 @@ public class KarteTests
                 foreach (var farbe in new[] { "#e00000", "#ffffff", "#ff8000", "#ffd700" })
                     Assert.Equal(1, z.GetProperty(farbe).GetInt32());
             }
+            // Ein alarmiertes Fahrzeug (Status 10) steht wie überall im Programm als »C« im Tooltip.
+            Assert.Contains(e.GetProperty("tipps").EnumerateArray(), t => t.GetString()!.Contains("HLF 1 – Status C"));
             // Klick ohne chrome.webview sendet nichts, mit ihm genau die Einsatznummer.
             Assert.Equal(new[] { "12" }, e.GetProperty("gesendet").EnumerateArray().Select(x => x.GetString()));
             // Monitor: genau ein Marker, sonst nichts.

@@ -49,12 +49,12 @@ public static class Piper
 
     /// <summary>
     /// Spricht die Teile in eine WAV-Datei und gibt ihren Pfad zurück; <c>null</c>, solange Piper
-    /// nicht bereit ist. Das Tempo (-5 … +5) wird Pipers Sprechdauer (length_scale).
+    /// nicht bereit ist. Das Tempo (-10 … +10) wird Pipers Sprechdauer (length_scale, 1,5 … 0,5).
     /// </summary>
     public static async Task<string?> ErzeugeAsync(List<Durchsage.Teil> teile, int tempo, CancellationToken token)
     {
         if (!IstBereit) return null;
-        var laenge = (1.0 - tempo * 0.1).ToString(CultureInfo.InvariantCulture);
+        var laenge = (1.0 - tempo * 0.05).ToString(CultureInfo.InvariantCulture);
 
         byte[]? format = null;
         var stuecke = new List<object>();   // gesprochene Daten (byte[]) oder Pausen (TimeSpan)
