@@ -70,6 +70,8 @@ public partial class AlarmMonitor : Window
         // The shared state outlives this window, so the handler is removed on close; otherwise a
         // closed monitor would keep receiving text changes.
         Closed += (_, _) => _state.MonitorTextGeaendert -= InfoNeu;
+        // The timers would otherwise keep ticking, fetching weather and holding the closed window.
+        Closed += (_, _) => { _uhr.Stop(); _auffrischen.Stop(); _wetter.Stop(); _rueckkehr.Stop(); };
 
         // Filled once before the timers start, so the first second and the first five minutes
         // don't show empty fields.
@@ -498,12 +500,18 @@ public partial class AlarmMonitor : Window
             WindowState = _vollbild ? WindowState.Maximized : WindowState.Normal;
         Activate();
 
-        // Only an address with both coordinates updates the queued point.
+        // Only an address with both coordinates updates the queued point; without them the
+        // previous incident's point and marker are dropped.
         if (e.EinsatzAdresse?.Lat is { } lat && e.EinsatzAdresse?.Lon is { } lon)
         {
             // Kept so that, if the page isn't ready yet, the NavigationCompleted handler sends it.
             _offenerKartenpunkt = (lat, lon);
             ZeigeKartenpunkt();
+        }
+        else
+        {
+            _offenerKartenpunkt = null;
+            if (_karteBereit) _ = MonitorKarte.ExecuteScriptAsync("if (typeof ebene === 'object') ebene.clearLayers();");
         }
 
         // The announcement is started without awaiting, so the return timer is armed right away.

@@ -77,8 +77,8 @@ public partial class EinstellungenFenster : Window
     /// </summary>
     private SoundPlayer? _vorhoeren;
     /// <summary>
-    /// Speed and pitch at opening, restored by Abbrechen_Click because previews overwrite them in
-    /// the state.
+    /// Speed and pitch at opening, restored by Abbrechen_Click and by closing without saving,
+    /// because previews overwrite them in the state.
     /// </summary>
     private int _tempoVorher;
     private int _hoeheVorher;
@@ -275,8 +275,18 @@ public partial class EinstellungenFenster : Window
         // first page visible.
         Navi.SelectedIndex = 0;
         // Stops a running sound preview whether the dialog was saved, cancelled or closed
-        // otherwise.
-        Closed += (_, _) => _vorhoeren?.Stop();
+        // otherwise; closed without saving (title bar), previewed voice settings are restored as
+        // in Abbrechen_Click.
+        Closed += (_, _) =>
+        {
+            _vorhoeren?.Stop();
+            if (DialogResult == true || (_state.Stimme == _stimmeVorher &&
+                _state.SprechTempo == _tempoVorher && _state.Tonhoehe == _hoeheVorher)) return;
+            _state.Stimme = _stimmeVorher;
+            _state.SprechTempo = _tempoVorher;
+            _state.Tonhoehe = _hoeheVorher;
+            Durchsage.StimmeNeuLaden();
+        };
     }
 
     private void Navi_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -777,8 +787,8 @@ public partial class EinstellungenFenster : Window
     /// <summary>Stimme und Regler für die Proben global setzen (Probe spiegelt, was gerade in der Maske steht).</summary>
     private void ProbeWerteSetzen()
     {
-        // Writes straight into the global state, which is why Abbrechen_Click must restore these
-        // three values.
+        // Writes straight into the global state, which is why Abbrechen_Click and closing without
+        // saving must restore these three values.
         _state.Stimme = GewaehlteStimme;
         _state.SprechTempo = (int)TempoRegler.Value;
         _state.Tonhoehe = (int)HoeheRegler.Value;

@@ -64,11 +64,13 @@ namespace ELSjugend.Services
         {
             var eingabeKurz = _eingabe.Text.Trim();
             // Cancelled even for short input, so an answer still pending for longer text cannot
-            // refill the list after the user deleted back below three characters.
+            // refill the list after the user deleted back below three characters; the old hits are
+            // dropped too, so Enter cannot take one over.
             _abbruch?.Cancel();
             if (eingabeKurz.Length < 3)
             {
                 _popup.IsOpen = false;
+                _liste.ItemsSource = null;
                 _hinweis.Text = "";
                 return;
             }
@@ -167,7 +169,8 @@ namespace ELSjugend.Services
         /// <summary>
         /// The popup is closed, the search is cancelled and the timer is stopped before the
         /// callback, so no search result arrives after the takeover. Clear raises TextChanged,
-        /// which restarts the timer, and the second Stop undoes that.
+        /// which restarts the timer, and the second Stop undoes that. The hits are dropped, so
+        /// Enter in the empty field takes none over again.
         /// </summary>
         private void Uebernehme(Adresse a)
         {
@@ -177,6 +180,7 @@ namespace ELSjugend.Services
             _uebernehmen(a.Kopie());
             _eingabe.Clear();
             _verzoegerung.Stop();
+            _liste.ItemsSource = null;
             _hinweis.Text = "";
         }
 

@@ -39,10 +39,11 @@ namespace ELSjugend.Services
         }
 
         /// <summary>
-        /// Finds the first run of digits, optionally followed by one space and one letter, standing
-        /// as a word: "Lindenweg 12 a" yields "12 a", which SucheAsync strips to "12a".
+        /// Finds the first run of one to four digits, optionally followed by one space and one
+        /// letter, standing as a word: "Lindenweg 12 a" yields "12 a", which SucheAsync strips to
+        /// "12a". A five-digit postcode and a number with a dot ("Straße des 17. Juni") are skipped.
         /// </summary>
-        [GeneratedRegex(@"\b(\d+\s?[a-zA-Z]?)\b")]
+        [GeneratedRegex(@"\b(\d{1,4}\s?[a-zA-Z]?)\b(?!\.)")]
         private static partial Regex HausnummerMuster();
 
         /// <summary>Sucht Adressen zur Eingabe; Treffer nahe dem Einsatzort zuerst.</summary>

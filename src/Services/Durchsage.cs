@@ -39,7 +39,7 @@ public static partial class Durchsage
     private static SpeechSynthesizer? _sprecher;
     /// <summary>
     /// Replaced by AlarmAsync and Sprich after Stopp has cancelled the previous one; SprichTeile
-    /// only creates one when none exists.
+    /// only creates one when none exists or the current one is cancelled.
     /// </summary>
     private static CancellationTokenSource? _abbruch;
     /// <summary>Wie oft der Text am Ende nochmal gesprochen wird.</summary>
@@ -111,13 +111,18 @@ public static partial class Durchsage
                 catch (OperationCanceledException) { return; }
                 catch { /* Fehlgeschlagen → Windows-Stimme */ }
                 // A null result, or any failure other than cancellation, leaves wav null and falls
-                // through to the Windows voice.
+                // through to the Windows voice; so does a WAV whose playback fails.
                 if (wav is not null)
                 {
-                    _player = new SoundPlayer(wav);
-                    var sprecherPlayer = _player;
-                    await Task.Run(sprecherPlayer.PlaySync, token);
-                    return;
+                    try
+                    {
+                        _player = new SoundPlayer(wav);
+                        var sprecherPlayer = _player;
+                        await Task.Run(sprecherPlayer.PlaySync, token);
+                        return;
+                    }
+                    catch (OperationCanceledException) { return; }
+                    catch { /* Schlechte Datei → Windows-Stimme */ }
                 }
                 // This fallback passes the prompt to SpeakAsync directly, without going through
                 // SprichAus and its pitch handling.
@@ -227,9 +232,9 @@ public static partial class Durchsage
         if (NimmPiper())
         {
             _sprecher?.SpeakAsyncCancelAll();
-            // Reuses the current source when one exists, so that Stopp can cancel this playback as
-            // well.
-            _abbruch ??= new CancellationTokenSource();
+            // Reuses the current source while it is not cancelled, so that Stopp can cancel this
+            // playback as well; a source already cancelled by Stopp is replaced.
+            if (_abbruch is null || _abbruch.IsCancellationRequested) _abbruch = new CancellationTokenSource();
             _ = SprichMitPiperAsync(teile, _abbruch.Token);
             return;
         }

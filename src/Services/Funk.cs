@@ -116,12 +116,14 @@ public sealed class Funk
     private async Task AusschaltenAsync()
     {
         // funk_aus is sent while the socket is still open, with a short pause to let it go out.
-        // Failures are ignored so shutdown always continues.
+        // Failures are ignored so shutdown always continues. Loop and socket are taken before the
+        // pause, so switching on again meanwhile does not end the new loop.
+        var (cts, ws) = (_cts, _ws);
         try { await Sende(new { typ = "funk_aus" }); await Task.Delay(300); } catch { }
-        _cts?.Cancel();
-        try { _ws?.Abort(); } catch { }
+        cts?.Cancel();
+        try { ws?.Abort(); } catch { }
         // The codes are cleared so the window no longer offers QR codes for a switched-off radio.
-        Code = null; CodeGueltigBis = null; BmaCode = null; BmaCodeGueltigBis = null;
+        if (!Aktiv) { Code = null; CodeGueltigBis = null; BmaCode = null; BmaCodeGueltigBis = null; }
         Melde();
     }
 
@@ -184,10 +186,12 @@ public sealed class Funk
             }
             finally
             {
-                _ws = null;
+                // Only this loop's own socket is cleared: after a quick off and on, the new loop's
+                // socket stays, and so does its connected state.
+                Interlocked.CompareExchange(ref _ws, null, ws);
                 // The connected-devices set is only valid while connected, so it is emptied here.
                 // AngemeldeteFahrzeuge is kept.
-                await _ui.InvokeAsync(() => { Verbunden = false; VerbundeneFahrzeuge = new HashSet<int>(); Melde(); });
+                if (_ws is null) await _ui.InvokeAsync(() => { Verbunden = false; VerbundeneFahrzeuge = new HashSet<int>(); Melde(); });
             }
             if (ct.IsCancellationRequested) break;
             // The pause doubles from one second per failed round and is capped: attempts 0,1,2,3,4
