@@ -6,7 +6,6 @@
  * DialogResult true. _bereit keeps the change handlers idle while the window is being built.
  */
 using System.Windows;
-using System.Windows.Controls;
 using ELSjugend.Models;
 
 namespace ELSjugend;

@@ -6,13 +6,8 @@
  * true.
  */
 using System;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using ELSjugend.Models;
-using ELSjugend.Services;
 
 namespace ELSjugend
 {

@@ -11,7 +11,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
-using System.Text.Json;
 using System.Windows.Data;
 using ELSjugend.Services;
 

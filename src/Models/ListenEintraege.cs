@@ -2,10 +2,6 @@
  * Small display entries for incident logs, documentation and vehicle status times, each stamped
  * with its creation time and offering a formatted time text.
  */
-using System.Text.Json.Serialization;
-using System.Windows;
-using QRCoder;
-
 namespace ELSjugend.Models;
 
 public class ProtokollEintrag

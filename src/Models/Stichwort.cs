@@ -2,9 +2,6 @@
  * Describes an alarm keyword with the vehicles it requires, and derives its category and display
  * texts from the code's first letter.
  */
-using System.Text.Json.Serialization;
-using System.Windows;
-
 namespace ELSjugend.Models;
 
 public class Stichwort

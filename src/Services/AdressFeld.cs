@@ -7,8 +7,6 @@
  * callback and resets the field.
  */
 using System;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;

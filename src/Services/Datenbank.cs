@@ -14,7 +14,6 @@ using System.IO;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 
 namespace ELSjugend.Services
 {

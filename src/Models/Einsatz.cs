@@ -4,11 +4,6 @@
  * difference between the two is the set still pending. Kopie makes a draft whose collections can
  * change without touching the original.
  */
-using System.ComponentModel;
-using System.Text.Json.Serialization;
-using System.Windows;
-using QRCoder;
-
 namespace ELSjugend.Models;
 
 public class Alarmierung
