@@ -239,7 +239,7 @@ public partial class AlarmMonitor : Window
         })).ToList();
         // Five vehicles stay in one column, six switch to two.
         LFahrzeuge.ItemsPanel = (ItemsPanelTemplate)FindResource(
-            fahrzeuge.Count > 5 ? (object)"ZweiSpalten" : "EineSpalte");
+            fahrzeuge.Count > 5 ? "ZweiSpalten" : "EineSpalte");
         LFahrzeuge.ItemsSource = fahrzeuge;
 
         // The info area is also rebuilt alone whenever the monitor text changes.

@@ -23,11 +23,9 @@ public class AaoRegel
     // Für die Anzeige in der Liste am Einsatz.
     public string Text(IEnumerable<Wache> wachen)
     {
-        // The id is copied into a local so the lambda compares plain ints. A WacheId with no
-        // matching station shows "gelöschte Wache".
-        int id = WacheId ?? 0;
+        // A WacheId with no matching station shows "gelöschte Wache".
         var wache = WacheId.HasValue
-            ? wachen.FirstOrDefault(w => w.Id == id)?.Name ?? "gelöschte Wache"
+            ? wachen.FirstOrDefault(w => w.Id == WacheId)?.Name ?? "gelöschte Wache"
             : null;
         // A Wache rule without a station shows "? (alle Fahrzeuge)". A Fahrzeugtyp rule with Anzahl
         // 2, Kategorie "LF" and no station shows "2× LF".

@@ -79,8 +79,7 @@ namespace ELSjugend.Services
 
             try
             {
-                var einsatzort = AppState.Aktuell;
-                var treffer = await AdressSuche.SucheAsync(eingabeKurz, einsatzort.SuchLat, einsatzort.SuchLon, token);
+                var treffer = await AdressSuche.SucheAsync(eingabeKurz, AppState.Aktuell.SuchLat, AppState.Aktuell.SuchLon, token);
                 // A newer search or a takeover cancelled this query while it was awaited, so its
                 // hits are stale and must not replace the list.
                 if (token.IsCancellationRequested) return;

@@ -81,13 +81,12 @@ public static partial class Durchsage
             if (System.IO.File.Exists(ton))
             {
                 _player = new SoundPlayer(ton);
-                var player = _player;
                 try
                 {
                     // PlaySync blocks, so it runs on a pool thread. The token only prevents a
                     // start that has not happened yet; a tone already playing is stopped by Stopp
                     // calling _player.Stop().
-                    await Task.Run(player.PlaySync, token);
+                    await Task.Run(_player.PlaySync, token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -117,8 +116,7 @@ public static partial class Durchsage
                     try
                     {
                         _player = new SoundPlayer(wav);
-                        var sprecherPlayer = _player;
-                        await Task.Run(sprecherPlayer.PlaySync, token);
+                        await Task.Run(_player.PlaySync, token);
                         return;
                     }
                     catch (OperationCanceledException) { return; }
@@ -271,8 +269,7 @@ public static partial class Durchsage
             if (wav is null || token.IsCancellationRequested) return;
 
             _player = new SoundPlayer(wav);
-            var player = _player;
-            await Task.Run(player.PlaySync, token);
+            await Task.Run(_player.PlaySync, token);
         }
         catch (OperationCanceledException) { /* abgebrochen → still */ }
         catch
