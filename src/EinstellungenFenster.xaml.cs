@@ -780,7 +780,7 @@ public partial class EinstellungenFenster : Window
         var hoehe = (int)HoeheRegler.Value;
         // The format puts a sign on non-zero values: 3 shows "+3", −1 shows "-1 (Standard)", 0
         // shows "0". HoeheWert marks 0 as unchanged instead.
-        TempoWert.Text = tempo == -1 ? $"{tempo:+0;-0;0} (Standard)" : $"{tempo:+0;-0;0}";
+        TempoWert.Text = tempo == AppState.StandardTempo ? $"{tempo:+0;-0;0} (Standard)" : $"{tempo:+0;-0;0}";
         HoeheWert.Text = hoehe == 0 ? "0 (unverändert)" : $"{hoehe:+0;-0;0}";
     }
 
@@ -842,7 +842,7 @@ public partial class EinstellungenFenster : Window
     /// </summary>
     private void StimmeStandard_Click(object sender, RoutedEventArgs e)
     {
-        TempoRegler.Value = -1;
+        TempoRegler.Value = AppState.StandardTempo;
         HoeheRegler.Value = 0;
     }
 

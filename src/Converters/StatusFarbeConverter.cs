@@ -8,6 +8,7 @@
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media;
+using ELSjugend.Models;
 
 namespace ELSjugend.Converters;
 
@@ -38,7 +39,7 @@ public class StatusFarbeConverter : IValueConverter
                 1 or 2 => Frei,           // frei
                 5 => Sprechwunsch,
                 6 or 9 => NichtBereit,    // nicht einsatzbereit
-                0 or 10 => Alarmiert,     // alarmiert
+                0 or Fms.C => Alarmiert,  // alarmiert
                 _ => ImEinsatz            // übrige Status
             }
             : NichtBereit;
@@ -88,7 +89,7 @@ public class StatusRahmenConverter : IValueConverter
                 1 or 2 => Gruen,
                 5 => Gelb,
                 6 or 9 => Grau,
-                0 or 10 => Rot,
+                0 or Fms.C => Rot,
                 _ => Orange
             }
             : Grau;
@@ -131,7 +132,7 @@ public class StatusVerlaufConverter : IValueConverter
                 1 or 2 => Frei,
                 5 => Sprechwunsch,
                 6 or 9 => NichtBereit,
-                0 or 10 => Alarmiert,
+                0 or Fms.C => Alarmiert,
                 _ => ImEinsatz
             }
             : NichtBereit;
@@ -193,7 +194,7 @@ public class LeitstelleStatusConverter : IValueConverter
         [8] = StatusFarbeConverter.Erzeuge("#3F5BC0"),                          // blau
         [9] = StatusFarbeConverter.Erzeuge("#46607A"),                          // graublau
         [0] = StatusFarbeConverter.Erzeuge("#D9252E"),                          // rot
-        [10] = StatusFarbeConverter.Erzeuge("#D9252E"),                         // rot
+        [Fms.C] = StatusFarbeConverter.Erzeuge("#D9252E"),                      // rot
     };
 
     /// <summary>

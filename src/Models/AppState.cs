@@ -842,7 +842,7 @@ public class AppState
             // Ids without a matching vehicle are skipped.
             if (f is null) continue;
             f.EinsatzNr = einsatz.Nr;
-            f.Status    = 10;
+            f.Status    = Fms.C;
         }
 
         MerkeFuerHistorie(einsatz);
