@@ -544,21 +544,21 @@ public partial class AlarmMonitor : Window
 
         AlarmBalkenGrund.Height = 85 * f;       // Alarmbalken skaliert mit
 
-        double linksMm, obenMm, breit, hoch;
+        double links, oben, breit, hoch;
         if (!Leitstelle)
         {
             // unter dem Alarmbalken
-            linksMm = 753; obenMm = 130; breit = 940; hoch = 763;
+            links = 753; oben = 130; breit = 940; hoch = 763;
         }
         else
         {
             // oben links
-            linksMm = 10; obenMm = 10; breit = 1400; hoch = 708;
+            links = 10; oben = 10; breit = 1400; hoch = 708;
         }
 
         // Design positions are in 1920×1080 units, shifted by the centering margin and scaled by
         // f.
-        KartenFeld.Margin = new Thickness(spalteLinks + linksMm * f, obenMm * f, 0, 0);
+        KartenFeld.Margin = new Thickness(spalteLinks + links * f, oben * f, 0, 0);
         KartenFeld.Width = breit * f;
         KartenFeld.Height = hoch * f;
 

@@ -339,12 +339,12 @@ namespace ELSjugend
             var quelle = routing ? "Routing" : vorschlag.AusAao ? "AAO" : "Vorschlag";
             // Kilometres are appended only for routing, with one decimal in the current culture;
             // for example a vehicle 2.35 km away shows as its call sign followed by "(2.4 km)".
-            var nameten = string.Join(", ", vorschlag.Ids.Select(_state.FahrzeugMitId).OfType<Fahrzeug>()
+            var namen = string.Join(", ", vorschlag.Ids.Select(_state.FahrzeugMitId).OfType<Fahrzeug>()
                 .Select(f => routing && _entfernung.TryGetValue(f.Id, out var km)
                                  ? $"{f.Funkrufname} ({km:0.0} km)" : f.Funkrufname));
             _einsatz.Protokoll.Add(new ProtokollEintrag
             {
-                Text = $"{quelle} {stichwort.Code}: {(nameten.Length > 0 ? nameten : "keine freien Fahrzeuge")}"
+                Text = $"{quelle} {stichwort.Code}: {(namen.Length > 0 ? namen : "keine freien Fahrzeuge")}"
             });
             // Missing vehicles get their own log line after the vehicle line.
             if (vorschlag.Fehlt.Count > 0)
@@ -389,12 +389,12 @@ namespace ELSjugend
 
             // Unlike `Disponiere`, kilometres are shown whenever the dialog supplies them. The
             // list covers every id returned, including ones that were already disposed.
-            var nameten = string.Join(", ", nach.Ids.Select(_state.FahrzeugMitId).OfType<Fahrzeug>()
+            var namen = string.Join(", ", nach.Ids.Select(_state.FahrzeugMitId).OfType<Fahrzeug>()
                 .Select(f => nach.Entfernung.TryGetValue(f.Id, out var km)
                                  ? $"{f.Funkrufname} ({km:0.0} km)" : f.Funkrufname));
             _einsatz.Protokoll.Add(new ProtokollEintrag
             {
-                Text = "Nachdispo " + dlg.Anforderung + ": " + nameten
+                Text = "Nachdispo " + dlg.Anforderung + ": " + namen
             });
             if (nach.Fehlt.Count > 0)
                 _einsatz.Protokoll.Add(new ProtokollEintrag

@@ -510,8 +510,8 @@ public partial class MainWindow : Window
         // KannAbschliessen enables the close entry; when it is disabled, a grey line lists the
         // vehicles still blocking it.
         bool darf = _state.KannAbschliessen(einsatz);
-        var ab = new MenuItem { Header = "Einsatz abschließen", IsEnabled = darf };
-        ab.Click += (_, _) =>
+        var abschliessen = new MenuItem { Header = "Einsatz abschließen", IsEnabled = darf };
+        abschliessen.Click += (_, _) =>
         {
             // If this incident's mask is open, it must agree to close first; if it refuses, the
             // incident stays open.
@@ -526,7 +526,7 @@ public partial class MainWindow : Window
             _state.Abschliessen(_state.EinsatzMitNr(einsatz.Nr) ?? einsatz);
             StatusText.Text = $"{DateTime.Now:HH:mm:ss}  Einsatz {einsatz.Nr} abgeschlossen";
         };
-        menue.Items.Add(ab);
+        menue.Items.Add(abschliessen);
         if (!darf)
         {
             var nochImEinsatz = _state.FahrzeugeNochImEinsatz(einsatz);

@@ -20,7 +20,7 @@ public partial class NachdispoFenster : Window
 {
     private readonly AppState _state = AppState.Aktuell;
     private readonly IReadOnlyCollection<int> _schonDisponiert;
-    private readonly (double X, double Y)? _ziel;
+    private readonly (double Lat, double Lon)? _ziel;
     /// <summary>
     /// InitializeComponent and the SelectedIndex assignments fire Checked, TextChanged and
     /// SelectionChanged. Without this guard, setting Wache.SelectedIndex last would switch the mode
@@ -36,7 +36,7 @@ public partial class NachdispoFenster : Window
     /// Die Anforderung als Text, z. B. „Wache …" oder „2× …".
     public string Anforderung { get; private set; } = "";
 
-    public NachdispoFenster(int einsatzNr, IReadOnlyCollection<int> schonDisponiert, (double X, double Y)? ziel)
+    public NachdispoFenster(int einsatzNr, IReadOnlyCollection<int> schonDisponiert, (double Lat, double Lon)? ziel)
     {
         InitializeComponent();
         _schonDisponiert = schonDisponiert;
@@ -101,10 +101,10 @@ public partial class NachdispoFenster : Window
             // With an empty list, nothing is selected, so this gives "" and the check below stops.
             angabe = (mitKategorie ? Kategorie.SelectedItem : Bezeichnung.SelectedItem) as string ?? "";
             if (angabe.Length == 0) { Vorschau.Text = "Bitte eine Auswahl treffen."; return; }
-            var anzahlTb = (mitKategorie ? AnzahlKategorie : AnzahlBezeichnung).Text.Trim();
+            var anzahlText = (mitKategorie ? AnzahlKategorie : AnzahlBezeichnung).Text.Trim();
             // Accepts 1 to 20 after trimming. For example, " 3 " gives 3, while "0", "21" or "2a"
             // show the hint and stop.
-            if (!int.TryParse(anzahlTb, out anzahl) || anzahl < 1 || anzahl > 20)
+            if (!int.TryParse(anzahlText, out anzahl) || anzahl < 1 || anzahl > 20)
             { Vorschau.Text = "Anzahl bitte als Zahl von 1 bis 20."; return; }
             // For example, count 3 with category "LF" gives "3× LF".
             Anforderung = $"{anzahl}× {angabe}";

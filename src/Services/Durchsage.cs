@@ -354,9 +354,9 @@ public static partial class Durchsage
 
     private static void SprichAus(PromptBuilder p)
     {
-        int hz = AppState.Aktuell.Tonhoehe;
+        int hoehe = AppState.Aktuell.Tonhoehe;
         // A pitch of 0 skips the SSML rewrite and speaks the prompt as built.
-        if (hz == 0) { _sprecher!.SpeakAsync(p); return; }
+        if (hoehe == 0) { _sprecher!.SpeakAsync(p); return; }
 
         // Tonhöhe als SSML-Prosodie: ein anderer Ton bei derselben Stimme.
         // Schlägt das Umschreiben fehl, bleibt die Ansage unverändert hörbar.
@@ -368,9 +368,9 @@ public static partial class Durchsage
         int ende  = xml.LastIndexOf("</speak>", StringComparison.Ordinal);
         if (innen <= 0 || ende < innen) { _sprecher!.SpeakAsync(p); return; }
 
-        // The pitch is scaled by 8 percent per step and always signed: hz 3 gives "+24%", hz -2
-        // gives "-16%".
-        string satz = xml[..innen] + "<prosody pitch=\"" + (hz * 8).ToString("+0;-0",
+        // The pitch is scaled by 8 percent per step and always signed: hoehe 3 gives "+24%", hoehe
+        // -2 gives "-16%".
+        string satz = xml[..innen] + "<prosody pitch=\"" + (hoehe * 8).ToString("+0;-0",
                       CultureInfo.InvariantCulture) + "%\">" +
                       xml[innen..ende] + "</prosody>" + xml[ende..];
         // If the SSML is rejected when the call is made, the unmodified prompt is spoken instead.
