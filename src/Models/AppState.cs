@@ -776,7 +776,7 @@ public class AppState
     }
 
     /// <summary>Text für die Einsatzmittel-Spalte aus einer Liste von Fahrzeug-IDs.</summary>
-    public string EinsatzmittelText(IEnumerable<int> ids) =>     string.Join(", ", ids.Select(FahrzeugMitId).Where(f => f != null).Select(f => f!.Funkrufname));
+    public string EinsatzmittelText(IEnumerable<int> ids) => string.Join(", ", ids.Select(FahrzeugMitId).Where(f => f != null).Select(f => f!.Funkrufname));
 
     /// <summary>Speichert einen Einsatz, so wie er im Formular steht.</summary>
     public void Speichere(Einsatz bearbeitet)
